@@ -1,0 +1,14 @@
+namespace HyperBoyCli.FlashTransfer.Model
+{
+    public enum FlashTransferProgress
+    {
+        Connecting,
+        Erasing,
+        Flashing,
+        Done,
+        ConnectionError,
+        NoHyperBoyFound,
+        FileNotFound,
+        Searching
+    }
+}

@@ -1,0 +1,10 @@
+namespace HyperBoyFlasher.Log.Model
+{
+    public enum LogType
+    {
+        None,
+        Success,
+        Error,
+        Warning,
+    }
+}

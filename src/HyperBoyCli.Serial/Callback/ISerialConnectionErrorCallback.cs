@@ -1,0 +1,7 @@
+namespace HyperBoyCli.Serial.Callback
+{
+    public interface ISerialConnectionErrorCallback
+    {
+        void OnSerialConnectionError(string error);
+    }
+}

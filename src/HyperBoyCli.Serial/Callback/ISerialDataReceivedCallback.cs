@@ -1,0 +1,7 @@
+namespace HyperBoyCli.Serial.Callback
+{
+    public interface ISerialDataReceivedCallback
+    {
+        void OnSerialDataReceived(string data);
+    }
+}

@@ -1,0 +1,13 @@
+using HyperBoyCli.Cli.Service;
+using System.Linq;
+
+namespace HyperBoyCli {
+    class Program {
+
+        static void Main(string[] args) {
+            CliService cliService = new CliService();
+            cliService.ProcessCommand(args.ToList());
+            System.Console.ReadKey();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace HyperBoyCli.Serial.Exception {
+    public class TooManyRetriesException : System.Exception {
+        public TooManyRetriesException() {
+        }
+    }
+}
