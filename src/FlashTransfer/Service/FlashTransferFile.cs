@@ -22,6 +22,7 @@ namespace HyperBoyCli.FlashTransfer.Service {
 
         public FlashTransferFile(string filePath, byte[] fileBytes) {
             FilePath = filePath;
+            NameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(filePath);
             FileBytes = fileBytes;
             State = FlashTransferState.WaitingForClear;
             CurrentPage = 0;

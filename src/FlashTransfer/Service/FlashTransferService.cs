@@ -311,7 +311,7 @@ namespace HyperBoyCli.FlashTransfer.Service {
 
         private void LogProgress() {
             if (!_isVerbose) {
-                int currentProgress = (_currentTransferFile.CurrentPage + 1) * 20 / (_currentTransferFile.MaxPage + 1);
+                int currentProgress = _currentTransferFile.CurrentPage * 20 / (_currentTransferFile.MaxPage + 1);
                 while (currentProgress > _lastProgress) {
                     Log("#");
                     _lastProgress++;
