@@ -1,0 +1,86 @@
+using HyperBoyCli.FlashTransfer.Callback;
+using HyperBoyCli.FlashTransfer.Model;
+using HyperBoyCli.FlashTransfer.Service;
+using HyperBoyCli.Log.Callback;
+using HyperBoyCli.Serial.Service;
+using HyperBoyFlasher.Log.Model;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace HyperBoyCli.FlashTransfer.Tests {
+    public class FlashTransferServiceTests : ILogOutputCallback, IFlashTransferCallback {
+        private readonly StringBuilder _log = new StringBuilder();
+        private readonly List<FlashTransferProgress> _progress = new List<FlashTransferProgress>();
+        private readonly List<int> _percentages = new List<int>();
+        private readonly ManualResetEventSlim _done = new ManualResetEventSlim();
+
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void FlashesTheFileIntoTheHyperBoy(bool isVerbose, bool useFastMode) {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            string filePath = Path.Combine(folder, "game.vb");
+            string imagePath = Path.Combine(folder, "flash.bin");
+            byte[] game = new byte[3 * 1024];
+            new Random(3).NextBytes(game);
+            File.WriteAllBytes(filePath, game);
+            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "HyperBoy.dll"));
+            startInfo.ArgumentList.Add(imagePath);
+            using Process hyperBoy = Process.Start(startInfo);
+            try {
+                string port = hyperBoy.StandardOutput.ReadLine();
+                FlashTransferService flashTransferService = new FlashTransferService(new SerialConnectionService());
+                flashTransferService.RegisterLogCallback(this);
+                flashTransferService.RegisterFlashTransferCallback(this);
+
+                flashTransferService.SendFile(filePath, port, isVerbose, useFastMode, false);
+
+                Assert.True(_done.Wait(TimeSpan.FromSeconds(60)), _log.ToString());
+            } finally {
+                hyperBoy.Kill();
+            }
+            Assert.Equal(game, File.ReadAllBytes(imagePath));
+            Assert.Equal(new[] { FlashTransferProgress.Connecting, FlashTransferProgress.Erasing, FlashTransferProgress.Flashing, FlashTransferProgress.Done },
+                _progress.Where((progress, index) => index == 0 || progress != _progress[index - 1]));
+            Assert.Equal(100, _percentages.Last());
+            string log = _log.ToString();
+            if (isVerbose) {
+                Assert.Contains("Sending: <FLV_game>", log);
+                Assert.DoesNotContain("<FAST>", log);
+            } else {
+                Assert.Contains("Clearing game", log);
+                Assert.Equal(20, log.Count(character => character == '#'));
+            }
+        }
+
+        void ILogOutputCallback.LogText(string text, LogType logType) {
+            lock (_log) {
+                _log.Append(text);
+            }
+        }
+
+        void ILogOutputCallback.LogLine(string text, LogType logType) {
+            lock (_log) {
+                _log.AppendLine(text);
+            }
+            if (text.Contains("Flashing done!")) {
+                _done.Set();
+            }
+        }
+
+        void IFlashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress state) {
+            _progress.Add(state);
+        }
+
+        void IFlashTransferCallback.FlashTransferPercentageChanged(int progress) {
+            _percentages.Add(progress);
+        }
+    }
+}
