@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace HyperBoyCli.Serial.Service {
     public class SerialConnectionService {
@@ -92,6 +93,7 @@ namespace HyperBoyCli.Serial.Service {
             HandleDataReceived(errorText);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Port_DataReceived(object sender, SerialDataReceivedEventArgs e) {
             try {
                 string data = _serialPort.ReadExisting();
@@ -124,6 +126,7 @@ namespace HyperBoyCli.Serial.Service {
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal string SendTextSync(string message, int timeout) {
             Stopwatch stopwatch = Stopwatch.StartNew();
             string response = "";
