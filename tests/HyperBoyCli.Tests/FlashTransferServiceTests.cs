@@ -10,7 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace HyperBoyCli.FlashTransfer.Tests {
@@ -18,12 +18,12 @@ namespace HyperBoyCli.FlashTransfer.Tests {
         private readonly StringBuilder _log = new StringBuilder();
         private readonly List<FlashTransferProgress> _progress = new List<FlashTransferProgress>();
         private readonly List<int> _percentages = new List<int>();
-        private readonly ManualResetEventSlim _done = new ManualResetEventSlim();
+        private readonly TaskCompletionSource _done = new TaskCompletionSource();
 
         [Theory]
         [InlineData(false, true)]
         [InlineData(true, false)]
-        public void FlashesTheFileIntoTheHyperBoy(bool isVerbose, bool useFastMode) {
+        public async Task FlashesTheFileIntoTheHyperBoy(bool isVerbose, bool useFastMode) {
             string folder = Directory.CreateTempSubdirectory().FullName;
             string filePath = Path.Combine(folder, "game.vb");
             string imagePath = Path.Combine(folder, "flash.bin");
@@ -42,7 +42,7 @@ namespace HyperBoyCli.FlashTransfer.Tests {
 
                 flashTransferService.SendFile(filePath, port, isVerbose, useFastMode, false);
 
-                Assert.True(_done.Wait(TimeSpan.FromSeconds(60)), _log.ToString());
+                Assert.True(await Task.WhenAny(_done.Task, Task.Delay(60000)) == _done.Task, _log.ToString());
             } finally {
                 hyperBoy.Kill();
             }
@@ -71,7 +71,7 @@ namespace HyperBoyCli.FlashTransfer.Tests {
                 _log.AppendLine(text);
             }
             if (text.Contains("Flashing done!")) {
-                _done.Set();
+                _done.TrySetResult();
             }
         }
 
