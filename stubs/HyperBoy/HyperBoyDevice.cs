@@ -63,15 +63,16 @@ namespace HyperBoyCli.Stubs.Device {
         }
 
         private void Answer(string command) {
-            string name = command.Trim('<', '>').Split('_')[0];
+            string[] parts = command.Trim('<', '>').Split('_', 2);
+            string name = parts[0];
             if (name == "FLC" || name == "FLV") {
                 File.WriteAllBytes(_imagePath, new byte[0]);
-                Console.WriteLine(command.Substring(5, command.Length - 6));
+                Console.WriteLine(parts[1]);
                 name = "FLC";
             }
             Reply(name);
             if (name == "FLPD") {
-                WritePage(int.Parse(command.Substring(6, command.Length - 7)), ReadBytes(PageSize));
+                WritePage(int.Parse(parts[1]), ReadBytes(PageSize));
                 Reply("FLB");
             }
         }
