@@ -7,7 +7,11 @@ namespace HyperBoyCli {
         static void Main(string[] args) {
             CliService cliService = new CliService();
             cliService.ProcessCommand(args.ToList());
-            System.Console.ReadKey();
+            if (System.Console.IsInputRedirected) {
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            } else {
+                System.Console.ReadKey();
+            }
         }
     }
 }
