@@ -30,10 +30,7 @@ namespace HyperBoyCli.FlashTransfer.Tests {
             byte[] game = new byte[3 * 1024];
             new Random(3).NextBytes(game);
             File.WriteAllBytes(filePath, game);
-            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "HyperBoy.dll"));
-            startInfo.ArgumentList.Add(imagePath);
-            using Process hyperBoy = Process.Start(startInfo);
+            using Process hyperBoy = StartDotnet("HyperBoy.dll", imagePath);
             try {
                 string port = hyperBoy.StandardOutput.ReadLine();
                 FlashTransferService flashTransferService = new FlashTransferService(new SerialConnectionService());
@@ -58,6 +55,33 @@ namespace HyperBoyCli.FlashTransfer.Tests {
                 Assert.Contains("Clearing game", log);
                 Assert.Equal(20, log.Count(character => character == '#'));
             }
+        }
+
+        [Fact]
+        public void HbcliExitsWithZeroWhenTheFlashIsDone() {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            string filePath = Path.Combine(folder, "game.vb");
+            File.WriteAllBytes(filePath, new byte[2 * 1024]);
+            using Process hyperBoy = StartDotnet("HyperBoy.dll", Path.Combine(folder, "flash.bin"));
+            try {
+                using Process hbcli = StartDotnet("hbcli.dll", "-f", filePath, "-p", hyperBoy.StandardOutput.ReadLine());
+                string output = hbcli.StandardOutput.ReadToEnd();
+                Assert.True(hbcli.WaitForExit(60000));
+
+                Assert.Contains("Flashing done!", output);
+                Assert.Equal(0, hbcli.ExitCode);
+            } finally {
+                hyperBoy.Kill();
+            }
+        }
+
+        private static Process StartDotnet(string dll, params string[] args) {
+            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+            foreach (string arg in args) {
+                startInfo.ArgumentList.Add(arg);
+            }
+            return Process.Start(startInfo);
         }
 
         void ILogOutputCallback.LogText(string text, LogType logType) {

@@ -110,7 +110,7 @@ namespace HyperBoyCli.FlashTransfer.Service {
             }
             SwitchToSlowMode();
             _serialConnectionService.Disconnect();
-            ExitIfNeeded();
+            ExitIfNeeded(1);
         }
 
         private void StartStopwatch() {
@@ -220,12 +220,12 @@ namespace HyperBoyCli.FlashTransfer.Service {
             PrintBenchmark();
             _serialConnectionService.Disconnect();
             _currentTransferFile = null;
-            ExitIfNeeded();
+            ExitIfNeeded(0);
         }
 
-        private void ExitIfNeeded() {
+        private void ExitIfNeeded(int exitCode) {
             if (_exitWhenDone) {
-                Environment.Exit(1);
+                Environment.Exit(exitCode);
             }
         }
 
