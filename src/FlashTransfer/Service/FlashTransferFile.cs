@@ -44,7 +44,7 @@ namespace HyperBoyCli.FlashTransfer.Service {
         public bool IsDataInPageDifferent(byte[] transferredFile, int page) {
             byte[] sourceData = GetPageBytes(page, FileBytes);
             byte[] transferredData = GetPageBytes(page, transferredFile);
-            return sourceData.SequenceEqual(transferredData);
+            return !sourceData.SequenceEqual(transferredData);
         }
 
         private int GetCurrentPageSize(int page) {
