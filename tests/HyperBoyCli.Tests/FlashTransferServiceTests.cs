@@ -99,12 +99,12 @@ namespace HyperBoyCli.FlashTransfer.Tests {
             }
         }
 
-        void IFlashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress state) {
-            _progress.Add(state);
+        void IFlashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress progress) {
+            _progress.Add(progress);
         }
 
-        void IFlashTransferCallback.FlashTransferPercentageChanged(int progress) {
-            _percentages.Add(progress);
+        void IFlashTransferCallback.FlashTransferPercentageChanged(int percentage) {
+            _percentages.Add(percentage);
         }
     }
 }

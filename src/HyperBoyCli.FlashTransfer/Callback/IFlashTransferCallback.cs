@@ -4,7 +4,7 @@ namespace HyperBoyCli.FlashTransfer.Callback
 {
     public interface IFlashTransferCallback
     {
-        void FlashTransferProgressChanged(FlashTransferProgress state);
-        void FlashTransferPercentageChanged(int progress);
+        void FlashTransferProgressChanged(FlashTransferProgress progress);
+        void FlashTransferPercentageChanged(int percentage);
     }
 }
