@@ -52,7 +52,7 @@ namespace HyperBoyCli.Serial.Service {
         private string GetExceptionMessage(System.Exception exception, string message = "") {
             string result = message;
             if (exception != null) {
-                result += "\n--- " + exception?.GetType().ToString() + " --- \n Message: " + exception.Message + "\n Source: " + exception.Source + "\n Stacktrace: " + exception.StackTrace;
+                result += "\n--- " + exception.GetType().ToString() + " --- \n Message: " + exception.Message + "\n Source: " + exception.Source + "\n Stacktrace: " + exception.StackTrace;
                 result += GetExceptionMessage(exception.InnerException);
             }
             return result;
