@@ -15,7 +15,7 @@ namespace HyperBoyCli.FlashTransfer.Service {
         public int CurrentPage { get; set; }
         public int MaxPage {
             get {
-                double result = Math.Ceiling((double)Size / (double)PageSize) - 1;
+                double result = Math.Ceiling((double)Size / PageSize) - 1;
                 return (int)result;
             }
         }
